@@ -568,6 +568,7 @@ namespace MantisLODEditor
 				}
 				allBasicRenderers = GetComponentsInChildren<Renderer>(true);
 				m_CurrentLod = -1;
+				m_PrevDistToCamSquarred = 0.0f;
 				m_Initialized = true;
 			}
 		}
