@@ -41,18 +41,7 @@ namespace UnityEngine
 		public Vector3 position { get; set; }
 		public Vector3 forward { get { return new Vector3(0, 0, 1); } }
 		internal readonly List<Transform> m_Children = new List<Transform>();
-		Transform m_Parent;
-
-		public Transform parent
-		{
-			get { return m_Parent; }
-			set
-			{
-				m_Parent?.m_Children.Remove(this);
-				m_Parent = value;
-				value?.m_Children.Add(this);
-			}
-		}
+		public Transform parent { set { value.m_Children.Add(this); } }
 	}
 
 	public class GameObject : Object {
@@ -81,7 +70,7 @@ namespace UnityEngine
 			if (value == m_Active)
 				return;
 			m_Active = value;
-			foreach (var component in in_children<Component>().ToList())
+			foreach (var component in in_children<Component>())
 			{
 				if (value)
 					wake(component);
@@ -93,7 +82,7 @@ namespace UnityEngine
 		// Calls the method of that name, private or not, on each of the object's components.
 		public void SendMessage (string methodName)
 		{
-			foreach (var component in m_Components.ToList())
+			foreach (var component in m_Components)
 				send(component, methodName);
 		}
 
