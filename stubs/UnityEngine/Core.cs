@@ -27,7 +27,7 @@ namespace UnityEngine
 	public class Component : Object {
 		public GameObject gameObject { get; internal set; }
 		public Transform transform { get { return gameObject.transform; } }
-		public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
+		public override string name { get { return gameObject.name; } }
 		internal bool m_Awake;
 
 		// The object itself, then its children depth first, in the order they were added.
