@@ -16,11 +16,11 @@ namespace MantisLODEditor
 			Mesh filter_mesh = make_grid("Grid4", 4, 1), skinned_mesh = make_grid("Grid3", 3, 1);
 			ProgressiveMeshTOO lod = build_scene(make_progressive_mesh(3, filter_mesh, skinned_mesh), filter_mesh, skinned_mesh);
 			lod.gameObject.SetActive(true);
-			Camera.current = new GameObject("Camera").AddComponent<Camera>();
+			Camera.main = new GameObject("Camera").AddComponent<Camera>();
 			foreach (var arg in args)
 			{
 				float distance = float.Parse(arg, CultureInfo.InvariantCulture);
-				Camera.current.transform.position = new Vector3(0, 0, -distance);
+				Camera.main.transform.position = new Vector3(0, 0, -distance);
 				lod.gameObject.SendMessage("LateUpdate");
 				Console.WriteLine("distance {0}: LOD {1}; {2}", distance, lod.m_CurrentLod, counts(lod));
 			}

@@ -64,9 +64,8 @@ namespace MantisLODEditor
 
 		void LateUpdate ()
 		{
-			// Camera.current names the camera now rendering, so the LOD follows whichever camera
-			// renders last.
-			if (IsVisible() && Camera.current != null)
+			// Camera.current is set only while a camera renders, so the LOD follows the main camera.
+			if (IsVisible() && Camera.main != null)
 			{
 				CheckLOD();
 			}
@@ -75,7 +74,7 @@ namespace MantisLODEditor
 	
 		void CheckLOD()
 		{
-			Camera Cam = Camera.current;
+			Camera Cam = Camera.main;
 
 			float distSq = (transform.position - Cam.transform.position).sqrMagnitude;
 			float ratioDistSq = distSq / m_PrevDistToCamSquarred;

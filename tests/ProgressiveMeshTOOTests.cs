@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MantisLODEditor
 {
-	// One class, so that its tests run one at a time: Camera.current and Screen.width are shared.
+	// One class, so that its tests run one at a time: Camera.main and Screen.width are shared.
 	public class ProgressiveMeshTOOTests {
 		Mesh m_FilterMesh = Example.make_grid("Grid4", 4, 1), m_SkinnedMesh = Example.make_grid("Grid3", 3, 1);
 
@@ -20,8 +20,8 @@ namespace MantisLODEditor
 
 		static void look_from (ProgressiveMeshTOO lod, float distance)
 		{
-			Camera.current = new GameObject("Camera").AddComponent<Camera>();
-			Camera.current.transform.position = new Vector3(0, 0, -distance);
+			Camera.main = new GameObject("Camera").AddComponent<Camera>();
+			Camera.main.transform.position = new Vector3(0, 0, -distance);
 			lod.gameObject.SendMessage("LateUpdate");
 		}
 
@@ -143,7 +143,7 @@ namespace MantisLODEditor
 			Assert.Equal(2, lod.m_CurrentLod);
 			foreach (var renderer in renderers)
 				renderer.isVisible = true;
-			Camera.current = null;
+			Camera.main = null;
 			lod.gameObject.SendMessage("LateUpdate");
 			Assert.Equal(2, lod.m_CurrentLod);
 		}

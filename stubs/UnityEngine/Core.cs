@@ -1,6 +1,6 @@
 // A stand-in for the engine, not the engine: objects, components, the scene's hierarchy and the
 // host's part of their lifecycle, with only the members that the component, the example and the
-// tests call. The host sets Camera.current, Screen.width and Renderer.isVisible itself.
+// tests call. The host sets Camera.main, Screen.width and Renderer.isVisible itself.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -108,8 +108,8 @@ namespace UnityEngine
 	}
 
 	public class Camera : Component {
-		// The camera now rendering, which the host sets.
-		public static Camera current;
+		// The camera tagged as the main one, which the host sets.
+		public static Camera main;
 		public float fieldOfView = 60.0f;
 		public float aspect = 16.0f / 9.0f;
 	}
