@@ -95,7 +95,7 @@ namespace MantisLODEditor
 			int maxLod = progressiveMesh.triangles[0];
 			// Ratio 1 gives LOD 0. With 5 LODs, ratio 0.494 gives (0.506*5) = 2. Ratio 0 is capped
 			// to 4.
-			int lod = Mathf.Min(maxLod - 1, (int)((1.0f - GetQuickScreenRatio(Cam)) * (float)maxLod));
+			int lod = Mathf.Min(maxLod - 1, (int)((1.0f - GetQuickScreenRatio(Cam)) * maxLod));
 
 			if (m_CurrentLod == lod)
 				return;
@@ -154,9 +154,9 @@ namespace MantisLODEditor
 		/// <summary>
 		/// The flat triangles array is laid out as: LOD count, then per LOD a mesh count, per mesh
 		/// a material count, per material a triangle index count followed by that many indices.
-		/// mesh_count0 is a mesh index, not a count. Returns null when the triple is not found.
+		/// Returns null when the triple is not found.
 		/// </summary>
-		int [] get_triangles_from_progressive_mesh(int lod0, int mesh_count0, int mat0)
+		int [] get_triangles_from_progressive_mesh(int lod0, int mesh0, int mat0)
 		{
 			int data_position = 0;
 
@@ -178,7 +178,7 @@ namespace MantisLODEditor
 						//triangle count
 						int triangle_count = progressiveMesh.triangles[data_position++];
 
-						if (lod == lod0 && mesh == mesh_count0 && mat == mat0)
+						if (lod == lod0 && mesh == mesh0 && mat == mat0)
 						{
 							int[] triangles = new int[triangle_count];
 							Array.Copy(progressiveMesh.triangles, data_position, triangles, 0, triangle_count);
