@@ -84,7 +84,7 @@ namespace MantisLODEditor
 			// squared ratios. For example, 10 to 10.5 units gives 1.1025, just outside the band,
 			// so it refreshes. The first call divides by a zero previous distance, giving infinity
 			// or NaN, so it never returns early here.
-			if (ratioDistSq < 1.1024998f && ratioDistSq > 0.9070296f && Mathf.Abs(invFovTan - m_PrevInvFovTan) < 1.0f && m_ForceRefresh == false)
+			if (ratioDistSq < 1.05f * 1.05f && ratioDistSq > 1.0f / (1.05f * 1.05f) && Mathf.Abs(invFovTan - m_PrevInvFovTan) < 1.0f && m_ForceRefresh == false)
 				return;
 
 			m_PrevDistToCamSquarred = distSq;
