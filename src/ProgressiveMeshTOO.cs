@@ -64,7 +64,7 @@ namespace MantisLODEditor
 
 		void LateUpdate ()
 		{
-			// Camera.current is set only while a camera renders, so the LOD follows the main camera.
+			// The LOD follows the main camera.
 			if (IsVisible() && Camera.main != null)
 			{
 				CheckLOD();
